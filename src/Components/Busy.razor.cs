@@ -1,0 +1,8 @@
+using Microsoft.AspNetCore.Components;
+
+namespace GeminiWA.Components
+{
+    public partial class Busy : ComponentBase
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace GeminiWA.Pages
+{
+    public partial class Home
+    {
+    }
+}
