@@ -20,10 +20,6 @@ using GeminiWA.Data;
 using GeminiWA.Models;
 
 using System.IO;
-using YandexDisk.Client.Http;
-using YandexDisk.Client.Clients;
-using YandexDisk.Client;
-using DevExpress.Blazor.Internal;
 
 namespace GeminiWA.Components
 {
@@ -41,7 +37,7 @@ namespace GeminiWA.Components
         /// <summary>
         /// The key is carried in the query string, so every generation request URL includes it.
         /// </summary>
-        private const string GeminiApiDalleGeneration = "https://geminiapi.example/api/data/generatedalleimage"+
+        private const string GeminiApiDalleGeneration = "api/data/generatedalleimage"+
             "?ApiKey=" + BotHubApiKey;
 
         /// <summary>
@@ -249,8 +245,8 @@ namespace GeminiWA.Components
         }
 
 
-        // Private instance of HttpClient
-        private static HttpClient DalleClient = new HttpClient();
+        // The injected HttpClient, whose base address is the ApiUrl setting
+        [Inject] HttpClient DalleClient { get; set; }
 
         private string selectedQuality = "standard";
         private string selectedStyle = "vivid";
@@ -353,7 +349,7 @@ namespace GeminiWA.Components
 
             var jsonContent = new StringContent(JsonConvert.SerializeObject(dalleImage), Encoding.UTF8, "application/json");
 
-            string url = $"https://geminiapi.example/api/data/savedalleimagetoyandexdisk";
+            string url = $"api/data/savedalleimagetoyandexdisk";
 
             url += $"?yandextoken={yandextoken}";
 

@@ -1,5 +1,5 @@
 using GeminiWA.Data;
-using GeminiWA.Models.ChatForApi;
+using static GeminiWA.Models.ChatForApi;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;

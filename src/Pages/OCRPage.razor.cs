@@ -4,7 +4,6 @@ using GeminiWA.Components;
 using GeminiWA.Data;
 using GeminiWA.Models;
 using GeminiWA.Shared;
-using GeminiWA.Users;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;

@@ -1,0 +1,94 @@
+using GeminiWA;
+using GeminiWA.Data;
+using GeminiWA.Shared;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.AspNetCore.Authorization;
+using Newtonsoft.Json.Linq;
+using System.Net.Http.Json;
+
+namespace GeminiWA.Tests
+{
+    /// <summary>
+    /// The stand-in server, started once on a loopback port for all tests.
+    /// </summary>
+    public static class StandIn
+    {
+        public static readonly string DiskFolder = Directory.CreateTempSubdirectory("geminiwa-disk").FullName;
+
+        private static readonly WebApplicationFactory<Program> factory = Start();
+
+        public static readonly Uri BaseAddress = factory.CreateClient().BaseAddress!;
+
+        private static WebApplicationFactory<Program> Start()
+        {
+            var server = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseSetting("DiskFolder", DiskFolder));
+            server.UseKestrel(0);
+            server.StartServer();
+            return server;
+        }
+
+        public static HttpClient Client() => new HttpClient { BaseAddress = BaseAddress };
+    }
+
+    /// <summary>
+    /// Renders the app the way Program joins it: the settings point at the stand-in server, the
+    /// services are the real ones, and pages are reached through App's router.
+    /// </summary>
+    public abstract class AppTest : BunitContext
+    {
+        protected AppTest()
+        {
+            JSInterop.Mode = JSRuntimeMode.Loose;
+            var api = StandIn.BaseAddress.ToString();
+            var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["ApiUrl"] = api,
+                ["GoogleAiUrl"] = api + "v1beta/",
+                ["BotHubUrl"] = api + "bothub/v1",
+                ["ImageAnalysis:Endpoint"] = api,
+                ["ImageAnalysis:Key"] = "local-vision-key",
+            }).Build();
+            Services.AddSingleton<IConfiguration>(configuration);
+            Services.AddScoped(sp => new HttpClient { BaseAddress = new Uri(configuration["ApiUrl"]!) });
+            Services.AddScoped<DataService>();
+            Services.AddScoped<StorageService>();
+            Services.AddScoped<ImageAnalysisService>();
+            Services.AddScoped<CustomAuthenticationStateProvider>();
+            Services.AddScoped<AuthenticationStateProvider>(sp => sp.GetRequiredService<CustomAuthenticationStateProvider>());
+            // bUnit's placeholders give way to the real authorization services.
+            Services.RemoveAll<IAuthorizationService>();
+            Services.RemoveAll<IAuthorizationPolicyProvider>();
+            Services.AddAuthorizationCore();
+            Services.AddCascadingAuthenticationState();
+            Tools.BotHubUrl = configuration["BotHubUrl"]!;
+        }
+
+        protected DataService Data => Services.GetRequiredService<DataService>();
+
+        /// <summary>
+        /// Signs in through api/auth/login and keeps the token where the provider reads it.
+        /// Returns the user's id.
+        /// </summary>
+        protected string SignIn(string email, string password)
+        {
+            var response = StandIn.Client().PostAsJsonAsync("api/auth/login", new { Email = email, Password = password }).Result;
+            var token = (string)JObject.Parse(response.Content.ReadAsStringAsync().Result)["token"]!;
+            JSInterop.Setup<string?>("localStorage.getItem", "authToken").SetResult(token);
+            return new System.IdentityModel.Tokens.Jwt.JwtSecurityToken(token).Claims.First(c => c.Type == "UserId").Value;
+        }
+
+        /// <summary>
+        /// The app at that address, as the router shows it.
+        /// </summary>
+        protected IRenderedComponent<App> Open(string address)
+        {
+            Services.GetRequiredService<NavigationManager>().NavigateTo(address);
+            return Render<App>();
+        }
+    }
+}
