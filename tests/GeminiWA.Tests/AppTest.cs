@@ -1,8 +1,10 @@
+using AngleSharp.Dom;
 using GeminiWA;
 using GeminiWA.Data;
 using GeminiWA.Shared;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -26,8 +28,10 @@ namespace GeminiWA.Tests
 
         private static WebApplicationFactory<Program> Start()
         {
-            var server = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseSetting("DiskFolder", DiskFolder));
-            server.UseKestrel(0);
+            var server = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b
+                .UseSetting("DiskFolder", DiskFolder)
+                .UseUrls("http://127.0.0.1:0"));
+            server.UseKestrel();
             server.StartServer();
             return server;
         }
@@ -43,6 +47,8 @@ namespace GeminiWA.Tests
     {
         protected AppTest()
         {
+            // Pages wait for the stand-in server, which takes longer than bUnit's default second.
+            DefaultWaitTimeout = TimeSpan.FromSeconds(15);
             JSInterop.Mode = JSRuntimeMode.Loose;
             var api = StandIn.BaseAddress.ToString();
             var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
@@ -81,6 +87,18 @@ namespace GeminiWA.Tests
             JSInterop.Setup<string?>("localStorage.getItem", "authToken").SetResult(token);
             return new System.IdentityModel.Tokens.Jwt.JwtSecurityToken(token).Claims.First(c => c.Type == "UserId").Value;
         }
+
+        /// <summary>
+        /// The button showing that icon.
+        /// </summary>
+        protected static IElement Button(IParentNode parent, string icon) =>
+            parent.QuerySelectorAll("button").First(b => b.QuerySelector("." + icon) != null);
+
+        /// <summary>
+        /// The first grid row holding that text.
+        /// </summary>
+        protected static IElement Row(IRenderedComponent<App> app, string text) =>
+            app.FindAll("tbody tr").First(r => r.TextContent.Contains(text));
 
         /// <summary>
         /// The app at that address, as the router shows it.

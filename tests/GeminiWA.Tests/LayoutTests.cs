@@ -29,7 +29,7 @@ namespace GeminiWA.Tests
 
             app.Find("input[autocomplete=username]").Change("");
             app.Find("form").Submit();
-            Assert.Contains("The Email field is required.", app.Find(".validation-message").TextContent);
+            app.WaitForAssertion(() => Assert.Contains("The Email field is required.", app.Find(".validation-message").TextContent));
         }
 
         [Fact]

@@ -1,0 +1,77 @@
+using GeminiWA.Models;
+
+namespace GeminiWA.Tests
+{
+    /// <summary>
+    /// Chats, their prompts and answers, and the single chat prompt page.
+    /// </summary>
+    public class ChatsTests : AppTest
+    {
+        [Fact]
+        public async Task ChatIsAddedEditedClosedAndDeleted()
+        {
+            var userId = SignIn("vip@example.com", "Vip123!");
+            var text = "Chat " + Guid.NewGuid();
+            var app = Open("/userchats");
+
+            app.WaitForAssertion(() => Button(app.Find("thead"), "fa-plus").Click());
+            app.WaitForAssertion(() => app.Find(".grid-edit-form textarea").Input(text));
+            app.Find(".grid-edit-save").Click();
+            app.WaitForAssertion(() => Row(app, text));
+            var chat = (await Data.GetChatsAsync(userId)).Single(c => c.Description == text);
+            Assert.False(chat.IsClosed);
+
+            Button(Row(app, text), "fa-edit").Click();
+            app.WaitForAssertion(() => app.Find(".grid-edit-form textarea").Input("Closed " + text));
+            app.Find(".grid-edit-form input[type=checkbox]").Change(true);
+            app.Find(".grid-edit-save").Click();
+            app.WaitForAssertion(() => Row(app, "Closed " + text));
+            Assert.True((await Data.GetChatAsync(chat.Id)).IsClosed);
+
+            app.FindAll(".grid-filter")[1].Input("Closed " + text);
+            app.WaitForAssertion(() => app.Find(".grid-detail-toggle").Click());
+            app.WaitForAssertion(() => Assert.True(app.FindAll("button").Single(b => b.TextContent.Contains("New Request")).HasAttribute("disabled")));
+
+            Button(Row(app, text), "fa-times").Click();
+            app.Find(".grid-delete-yes").Click();
+            app.WaitForAssertion(() => Assert.DoesNotContain(app.FindAll("tbody tr"), r => r.TextContent.Contains(text)));
+            Assert.Null(await Data.GetChatAsync(chat.Id));
+        }
+
+        [Fact]
+        public async Task NewRequestAddsPromptAndAnswerToTheChat()
+        {
+            var userId = SignIn("vip@example.com", "Vip123!");
+            var chat = await Data.AddChatAsync(new Chat { Description = "Talk " + Guid.NewGuid(), Date = DateTime.Now, UserId = userId });
+            var app = Open("/userchats");
+            app.WaitForAssertion(() => app.FindAll(".grid-filter")[1].Input(chat.Description));
+            app.Find(".grid-detail-toggle").Click();
+            app.WaitForAssertion(() => Assert.Contains("No chat prompts found.", app.Markup));
+
+            app.FindAll("button").Single(b => b.TextContent.Contains("New Request")).Click();
+            app.WaitForAssertion(() => app.Find(".modal-body textarea").Input("First question"));
+            app.FindAll("button").Single(b => b.TextContent.Contains("Send Request")).Click();
+
+            app.WaitForAssertion(() => Assert.Contains("First question", app.Find(".modal-body textarea").GetAttribute("value")));
+            var pair = Assert.Single(await Data.GetChatPromptsAsync(chat.Id));
+            Assert.Equal("First question", pair.Text);
+            Assert.Contains("held 1 message(s)", pair.Answer);
+
+            Assert.Contains("held 3 message(s)", await Data.ProcessChatRequest(chat.Id, "Second question", "local-gemini-key-vip"));
+        }
+
+        [Fact]
+        public async Task SingleChatPromptShowsChatPromptAndAnswer()
+        {
+            var chat = await Data.AddChatAsync(new Chat { Description = "Shown " + Guid.NewGuid(), Date = DateTime.Now });
+            await Data.ProcessChatRequest(chat.Id, "Shown question", "local-gemini-key-vip");
+            var pair = Assert.Single(await Data.GetChatPromptsAsync(chat.Id));
+
+            var app = Open($"/single-chat-prompt/{pair.Id}");
+
+            app.WaitForAssertion(() => Assert.Contains("Chat : " + chat.Description, app.Find("h3").TextContent));
+            Assert.Contains("Prompt : Shown question", app.Find("h4").TextContent);
+            Assert.Equal(pair.Answer, app.Find("textarea").GetAttribute("value"));
+        }
+    }
+}
