@@ -248,6 +248,7 @@ namespace GeminiWA.Pages
             }
             builder.CloseElement();
             builder.CloseElement();
+            builder.CloseElement();
         }
 
         protected override async Task OnInitializedAsync()

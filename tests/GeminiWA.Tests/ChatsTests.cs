@@ -28,12 +28,12 @@ namespace GeminiWA.Tests
             app.WaitForAssertion(() => Row(app, "Closed " + text));
             Assert.True((await Data.GetChatAsync(chat.Id)).IsClosed);
 
-            app.FindAll(".grid-filter")[1].Input("Closed " + text);
+            app.WaitForAssertion(() => app.FindAll(".grid-filter")[1].Input("Closed " + text));
             app.WaitForAssertion(() => app.Find(".grid-detail-toggle").Click());
             app.WaitForAssertion(() => Assert.True(app.FindAll("button").Single(b => b.TextContent.Contains("New Request")).HasAttribute("disabled")));
 
             Button(Row(app, text), "fa-times").Click();
-            app.Find(".grid-delete-yes").Click();
+            app.WaitForElement(".grid-delete-yes").Click();
             app.WaitForAssertion(() => Assert.DoesNotContain(app.FindAll("tbody tr"), r => r.TextContent.Contains(text)));
             Assert.Null(await Data.GetChatAsync(chat.Id));
         }
@@ -45,7 +45,7 @@ namespace GeminiWA.Tests
             var chat = await Data.AddChatAsync(new Chat { Description = "Talk " + Guid.NewGuid(), Date = DateTime.Now, UserId = userId });
             var app = Open("/userchats");
             app.WaitForAssertion(() => app.FindAll(".grid-filter")[1].Input(chat.Description));
-            app.Find(".grid-detail-toggle").Click();
+            app.WaitForElement(".grid-detail-toggle").Click();
             app.WaitForAssertion(() => Assert.Contains("No chat prompts found.", app.Markup));
 
             app.FindAll("button").Single(b => b.TextContent.Contains("New Request")).Click();

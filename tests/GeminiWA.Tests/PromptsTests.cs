@@ -28,22 +28,22 @@ namespace GeminiWA.Tests
             var app = Open("/userprompts");
 
             app.WaitForAssertion(() => Button(app.Find("thead"), "fa-plus").Click());
-            app.Find(".grid-edit-form textarea").Input(text);
+            app.WaitForElement(".grid-edit-form textarea").Input(text);
             app.Find(".grid-edit-save").Click();
             app.WaitForAssertion(() => Row(app, text));
             var stored = (await Data.GetPromptsForUserAsync(userId)).Single(p => p.Text == text);
 
             Button(Row(app, text), "fa-edit").Click();
-            app.Find(".grid-edit-form textarea").Input("Edited " + text);
+            app.WaitForElement(".grid-edit-form textarea").Input("Edited " + text);
             app.Find(".grid-edit-save").Click();
             app.WaitForAssertion(() => Row(app, "Edited " + text));
             Assert.Equal("Edited " + text, (await Data.GetPromptAsync(stored.Id)).Text);
 
-            app.FindAll(".grid-filter")[1].Input(("Edited " + text).ToUpperInvariant());
+            app.WaitForAssertion(() => app.FindAll(".grid-filter")[1].Input(("Edited " + text).ToUpperInvariant()));
             app.WaitForAssertion(() => Assert.Contains("Edited " + text, Assert.Single(app.FindAll("tbody tr")).TextContent));
 
             Button(Row(app, text), "fa-times").Click();
-            app.Find(".grid-delete-yes").Click();
+            app.WaitForElement(".grid-delete-yes").Click();
             app.WaitForAssertion(() => Assert.DoesNotContain(app.FindAll("tbody tr"), r => r.TextContent.Contains(text)));
             Assert.Null(await Data.GetPromptAsync(stored.Id));
         }
@@ -77,7 +77,7 @@ namespace GeminiWA.Tests
         {
             var prompt = await AddPrompt(SignIn("vip@example.com", "Vip123!"), "Why is the sky blue");
             var app = OpenPrompt(prompt.Text);
-            app.Find(".grid-detail-toggle").Click();
+            app.WaitForElement(".grid-detail-toggle").Click();
 
             app.WaitForAssertion(() => app.FindAll("button").First(b => b.TextContent.Contains("Get Answer")).Click());
 
@@ -95,7 +95,7 @@ namespace GeminiWA.Tests
             var answer = await Data.GetAnswerFromAI(prompt, "local-gemini-key-vip", 0.5);
             JSInterop.Setup<bool>("confirm", _ => true).SetResult(true);
             var app = OpenPrompt(prompt.Text);
-            app.Find(".grid-detail-toggle").Click();
+            app.WaitForElement(".grid-detail-toggle").Click();
 
             app.WaitForAssertion(() => Button(app.Find(".grid-detail-row"), "fa-eye").Click());
             Assert.Equal(new object[] { $"singleanswer/{answer.Id}", "_blank" }, JSInterop.VerifyInvoke("open").Arguments);
@@ -111,7 +111,7 @@ namespace GeminiWA.Tests
             var prompt = await AddPrompt(SignIn("plain@example.com", "Plain123!"), "No key");
             var app = OpenPrompt(prompt.Text);
 
-            app.Find(".grid-detail-toggle").Click();
+            app.WaitForElement(".grid-detail-toggle").Click();
 
             app.WaitForAssertion(() => Assert.Contains("No data to display", app.Find(".grid-detail-row").TextContent));
             Assert.DoesNotContain("Get Answer", app.Markup);
