@@ -1,0 +1,20 @@
+namespace GeminiWA.Tests
+{
+    public class OcrTests : AppTest
+    {
+        [Fact]
+        public void OcrPutsEachLineOfThePictureInTheMemo()
+        {
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "ocr.png"), Path.Combine(StandIn.DiskFolder, "ocr.png"), true);
+            SignIn("vip@example.com", "Vip123!");
+            var app = Open("/ocr");
+
+            app.WaitForAssertion(() => app.Find("input[type=text]").Input(StandIn.BaseAddress + "api/data/getimagebytesfromyandexdisk?path=ocr.png"));
+            app.FindAll("button").First(b => b.TextContent.Trim() == "Analyze it").Click();
+
+            app.WaitForAssertion(() => Assert.Equal(
+                "Image analysis results:\nHELLO FROM GEMINI\nSECOND LINE 42\n",
+                app.Find("textarea").GetAttribute("value")!.Replace("\r\n", "\n")), TimeSpan.FromSeconds(30));
+        }
+    }
+}
