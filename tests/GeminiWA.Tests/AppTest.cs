@@ -95,6 +95,12 @@ namespace GeminiWA.Tests
             parent.QuerySelectorAll("button").First(b => b.QuerySelector("." + icon) != null);
 
         /// <summary>
+        /// Clicks the button with that text once it is there.
+        /// </summary>
+        protected static void Click(IRenderedComponent<App> app, string text) =>
+            app.WaitForAssertion(() => app.FindAll("button").First(b => b.TextContent.Trim() == text).Click());
+
+        /// <summary>
         /// The first grid row holding that text.
         /// </summary>
         protected static IElement Row(IRenderedComponent<App> app, string text) =>

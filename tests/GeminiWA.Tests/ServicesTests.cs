@@ -7,12 +7,6 @@ namespace GeminiWA.Tests
     /// </summary>
     public class ServicesTests : AppTest
     {
-        private static IRenderedComponent<App> Click(IRenderedComponent<App> app, string text)
-        {
-            app.WaitForAssertion(() => app.FindAll("button").First(b => b.TextContent.Trim() == text).Click());
-            return app;
-        }
-
         /// <summary>
         /// Generates a picture on the stand-in and returns its address.
         /// </summary>

@@ -9,9 +9,6 @@ namespace GeminiWA.Tests
     /// </summary>
     public class SpeechTests : AppTest
     {
-        private static void Click(IRenderedComponent<App> app, string text) =>
-            app.WaitForAssertion(() => app.FindAll("button").First(b => b.TextContent.Trim() == text).Click());
-
         /// <summary>
         /// Does what the JS startRecording does once Start is pressed: posts spoken WAV audio to the
         /// speech service and hands the text to the recognizer; then presses Ok.
