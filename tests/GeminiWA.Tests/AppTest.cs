@@ -60,7 +60,7 @@ namespace GeminiWA.Tests
                 ["ImageAnalysis:Key"] = "local-vision-key",
             }).Build();
             Services.AddSingleton<IConfiguration>(configuration);
-            Services.AddScoped(sp => new HttpClient { BaseAddress = new Uri(configuration["ApiUrl"]!) });
+            Services.AddScoped(sp => new HttpClient(new BrowserLikeHandler()) { BaseAddress = new Uri(configuration["ApiUrl"]!) });
             Services.AddScoped<DataService>();
             Services.AddScoped<StorageService>();
             Services.AddScoped<ImageAnalysisService>();
@@ -72,6 +72,19 @@ namespace GeminiWA.Tests
             Services.AddAuthorizationCore();
             Services.AddCascadingAuthenticationState();
             Tools.BotHubUrl = configuration["BotHubUrl"]!;
+        }
+
+        /// <summary>
+        /// Hands every answer back after the current render, as a browser's fetch does; a loopback
+        /// answer could otherwise come back before the page has rendered its waiting state.
+        /// </summary>
+        private sealed class BrowserLikeHandler() : DelegatingHandler(new HttpClientHandler())
+        {
+            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                await Task.Yield();
+                return await base.SendAsync(request, cancellationToken);
+            }
         }
 
         protected DataService Data => Services.GetRequiredService<DataService>();
@@ -95,10 +108,32 @@ namespace GeminiWA.Tests
             parent.QuerySelectorAll("button").First(b => b.QuerySelector("." + icon) != null);
 
         /// <summary>
+        /// Fires an event once its element is there. The element is found and the event fired
+        /// inside the renderer, between two renders, so the event never goes to a handler that a
+        /// re-render has replaced.
+        /// </summary>
+        protected static void Fire(IRenderedComponent<App> app, Action fire)
+        {
+            var deadline = DateTime.Now + DefaultWaitTimeout;
+            while (true)
+            {
+                try
+                {
+                    app.InvokeAsync(fire).GetAwaiter().GetResult();
+                    return;
+                }
+                catch (Exception) when (DateTime.Now < deadline)
+                {
+                    Thread.Sleep(50);
+                }
+            }
+        }
+
+        /// <summary>
         /// Clicks the button with that text once it is there.
         /// </summary>
         protected static void Click(IRenderedComponent<App> app, string text) =>
-            app.WaitForAssertion(() => app.FindAll("button").First(b => b.TextContent.Trim() == text).Click());
+            Fire(app, () => app.FindAll("button").First(b => b.TextContent.Trim() == text).Click());
 
         /// <summary>
         /// The first grid row holding that text.

@@ -14,26 +14,28 @@ namespace GeminiWA.Tests
             var text = "Chat " + Guid.NewGuid();
             var app = Open("/userchats");
 
-            app.WaitForAssertion(() => Button(app.Find("thead"), "fa-plus").Click());
-            app.WaitForAssertion(() => app.Find(".grid-edit-form textarea").Input(text));
-            app.Find(".grid-edit-save").Click();
+            Fire(app, () => Button(app.Find("thead"), "fa-plus").Click());
+            Fire(app, () => app.Find(".grid-edit-form textarea").Input(text));
+            Fire(app, () => app.Find(".grid-edit-save").Click());
             app.WaitForAssertion(() => Row(app, text));
             var chat = (await Data.GetChatsAsync(userId)).Single(c => c.Description == text);
             Assert.False(chat.IsClosed);
 
-            Button(Row(app, text), "fa-edit").Click();
-            app.WaitForAssertion(() => app.Find(".grid-edit-form textarea").Input("Closed " + text));
-            app.Find(".grid-edit-form input[type=checkbox]").Change(true);
-            app.Find(".grid-edit-save").Click();
-            app.WaitForAssertion(() => Row(app, "Closed " + text));
+            Fire(app, () => Button(Row(app, text), "fa-edit").Click());
+            Fire(app, () => app.Find(".grid-edit-form textarea").Input("Closed " + text));
+            Fire(app, () => app.Find(".grid-edit-form input[type=checkbox]").Change(true));
+            Fire(app, () => app.Find(".grid-edit-save").Click());
+            // The edited row shows at once; the form closes once the change is stored.
+            app.WaitForAssertion(() => Assert.Empty(app.FindAll(".grid-edit-form")));
+            Row(app, "Closed " + text);
             Assert.True((await Data.GetChatAsync(chat.Id)).IsClosed);
 
-            app.WaitForAssertion(() => app.FindAll(".grid-filter")[1].Input("Closed " + text));
-            app.WaitForAssertion(() => app.Find(".grid-detail-toggle").Click());
+            Fire(app, () => app.FindAll(".grid-filter")[1].Input("Closed " + text));
+            Fire(app, () => app.Find(".grid-detail-toggle").Click());
             app.WaitForAssertion(() => Assert.True(app.FindAll("button").Single(b => b.TextContent.Contains("New Request")).HasAttribute("disabled")));
 
-            Button(Row(app, text), "fa-times").Click();
-            app.WaitForElement(".grid-delete-yes").Click();
+            Fire(app, () => Button(Row(app, text), "fa-times").Click());
+            Fire(app, () => app.Find(".grid-delete-yes").Click());
             app.WaitForAssertion(() => Assert.DoesNotContain(app.FindAll("tbody tr"), r => r.TextContent.Contains(text)));
             Assert.Null(await Data.GetChatAsync(chat.Id));
         }
@@ -44,15 +46,15 @@ namespace GeminiWA.Tests
             var userId = SignIn("vip@example.com", "Vip123!");
             var chat = await Data.AddChatAsync(new Chat { Description = "Talk " + Guid.NewGuid(), Date = DateTime.Now, UserId = userId });
             var app = Open("/userchats");
-            app.WaitForAssertion(() => app.FindAll(".grid-filter")[1].Input(chat.Description));
-            app.WaitForElement(".grid-detail-toggle").Click();
+            Fire(app, () => app.FindAll(".grid-filter")[1].Input(chat.Description));
+            Fire(app, () => app.Find(".grid-detail-toggle").Click());
             app.WaitForAssertion(() => Assert.Contains("No chat prompts found.", app.Markup));
 
-            app.FindAll("button").Single(b => b.TextContent.Contains("New Request")).Click();
-            app.WaitForAssertion(() => app.Find(".modal-body textarea").Input("First question"));
-            app.FindAll("button").Single(b => b.TextContent.Contains("Send Request")).Click();
+            Fire(app, () => app.FindAll("button").Single(b => b.TextContent.Contains("New Request")).Click());
+            Fire(app, () => app.Find(".modal-body textarea").Input("First question"));
+            Fire(app, () => app.FindAll("button").Single(b => b.TextContent.Contains("Send Request")).Click());
 
-            app.WaitForAssertion(() => Assert.Contains("First question", app.Find(".modal-body textarea").GetAttribute("value")));
+            app.WaitForAssertion(() => Assert.Contains("You asked: \"First question\"", app.Find(".modal-body textarea").GetAttribute("value")));
             var pair = Assert.Single(await Data.GetChatPromptsAsync(chat.Id));
             Assert.Equal("First question", pair.Text);
             Assert.Contains("held 1 message(s)", pair.Answer);

@@ -22,13 +22,13 @@ namespace GeminiWA.Tests
         public void SignInWithWrongPasswordFailsAndEmptyEmailIsInvalid()
         {
             var app = Open("/login");
-            app.Find("input[type=password]").Change("wrong");
-            app.Find("input[autocomplete=username]").Change("admin@example.com");
-            app.Find("form").Submit();
+            Fire(app, () => app.Find("input[type=password]").Change("wrong"));
+            Fire(app, () => app.Find("input[autocomplete=username]").Change("admin@example.com"));
+            Fire(app, () => app.Find("form").Submit());
             app.WaitForAssertion(() => Assert.Contains("Login failed. Please check your credentials.", app.Markup));
 
-            app.Find("input[autocomplete=username]").Change("");
-            app.Find("form").Submit();
+            Fire(app, () => app.Find("input[autocomplete=username]").Change(""));
+            Fire(app, () => app.Find("form").Submit());
             app.WaitForAssertion(() => Assert.Contains("The Email field is required.", app.Find(".validation-message").TextContent));
         }
 
@@ -36,9 +36,9 @@ namespace GeminiWA.Tests
         public void AdminSignsInSeesEveryLinkAndSignsOut()
         {
             var app = Open("/login");
-            app.Find("input[autocomplete=username]").Change("admin@example.com");
-            app.Find("input[type=password]").Change("Admin123!");
-            app.Find("form").Submit();
+            Fire(app, () => app.Find("input[autocomplete=username]").Change("admin@example.com"));
+            Fire(app, () => app.Find("input[type=password]").Change("Admin123!"));
+            Fire(app, () => app.Find("form").Submit());
 
             var navigation = Services.GetRequiredService<NavigationManager>();
             app.WaitForAssertion(() => Assert.Equal(navigation.BaseUri, navigation.Uri));

@@ -9,8 +9,8 @@ namespace GeminiWA.Tests
             SignIn("vip@example.com", "Vip123!");
             var app = Open("/ocr");
 
-            app.WaitForAssertion(() => app.Find("input[type=text]").Input(StandIn.BaseAddress + "api/data/getimagebytesfromyandexdisk?path=ocr.png"));
-            app.FindAll("button").First(b => b.TextContent.Trim() == "Analyze it").Click();
+            Fire(app, () => app.Find("input[type=text]").Input(StandIn.BaseAddress + "api/data/getimagebytesfromyandexdisk?path=ocr.png"));
+            Click(app, "Analyze it");
 
             app.WaitForAssertion(() => Assert.Equal(
                 "Image analysis results:\nHELLO FROM GEMINI\nSECOND LINE 42\n",

@@ -13,7 +13,7 @@ namespace GeminiWA.Tests
         private IRenderedComponent<App> OpenPrompt(string text)
         {
             var app = Open("/userprompts");
-            app.WaitForAssertion(() => app.FindAll(".grid-filter")[1].Input(text));
+            Fire(app, () => app.FindAll(".grid-filter")[1].Input(text));
             return app;
         }
 
@@ -27,23 +27,25 @@ namespace GeminiWA.Tests
             var text = "Added " + Guid.NewGuid();
             var app = Open("/userprompts");
 
-            app.WaitForAssertion(() => Button(app.Find("thead"), "fa-plus").Click());
-            app.WaitForElement(".grid-edit-form textarea").Input(text);
-            app.Find(".grid-edit-save").Click();
+            Fire(app, () => Button(app.Find("thead"), "fa-plus").Click());
+            Fire(app, () => app.Find(".grid-edit-form textarea").Input(text));
+            Fire(app, () => app.Find(".grid-edit-save").Click());
             app.WaitForAssertion(() => Row(app, text));
             var stored = (await Data.GetPromptsForUserAsync(userId)).Single(p => p.Text == text);
 
-            Button(Row(app, text), "fa-edit").Click();
-            app.WaitForElement(".grid-edit-form textarea").Input("Edited " + text);
-            app.Find(".grid-edit-save").Click();
-            app.WaitForAssertion(() => Row(app, "Edited " + text));
+            Fire(app, () => Button(Row(app, text), "fa-edit").Click());
+            Fire(app, () => app.Find(".grid-edit-form textarea").Input("Edited " + text));
+            Fire(app, () => app.Find(".grid-edit-save").Click());
+            // The edited row shows at once; the form closes once the change is stored.
+            app.WaitForAssertion(() => Assert.Empty(app.FindAll(".grid-edit-form")));
+            Row(app, "Edited " + text);
             Assert.Equal("Edited " + text, (await Data.GetPromptAsync(stored.Id)).Text);
 
-            app.WaitForAssertion(() => app.FindAll(".grid-filter")[1].Input(("Edited " + text).ToUpperInvariant()));
+            Fire(app, () => app.FindAll(".grid-filter")[1].Input(("Edited " + text).ToUpperInvariant()));
             app.WaitForAssertion(() => Assert.Contains("Edited " + text, Assert.Single(app.FindAll("tbody tr")).TextContent));
 
-            Button(Row(app, text), "fa-times").Click();
-            app.WaitForElement(".grid-delete-yes").Click();
+            Fire(app, () => Button(Row(app, text), "fa-times").Click());
+            Fire(app, () => app.Find(".grid-delete-yes").Click());
             app.WaitForAssertion(() => Assert.DoesNotContain(app.FindAll("tbody tr"), r => r.TextContent.Contains(text)));
             Assert.Null(await Data.GetPromptAsync(stored.Id));
         }
@@ -59,14 +61,14 @@ namespace GeminiWA.Tests
             app.WaitForAssertion(() => Assert.True(app.FindAll(".grid-pager button").Count >= 2));
             Assert.Equal(12, app.FindAll("tbody tr").Count);
             var firstPage = app.Find("tbody").TextContent;
-            app.FindAll(".grid-pager button")[1].Click();
+            Fire(app, () => app.FindAll(".grid-pager button")[1].Click());
             app.WaitForAssertion(() => Assert.NotEqual(firstPage, app.Find("tbody").TextContent));
-            app.FindAll(".grid-pager button")[0].Click();
+            Fire(app, () => app.FindAll(".grid-pager button")[0].Click());
             app.WaitForAssertion(() => Assert.Equal(firstPage, app.Find("tbody").TextContent));
 
-            app.FindAll(".grid-detail-toggle")[0].Click();
+            Fire(app, () => app.FindAll(".grid-detail-toggle")[0].Click());
             app.WaitForAssertion(() => Assert.Single(app.FindAll(".grid-detail-row")));
-            app.FindAll(".grid-detail-toggle")[1].Click();
+            Fire(app, () => app.FindAll(".grid-detail-toggle")[1].Click());
             app.WaitForAssertion(() => Assert.Equal("true", app.FindAll(".grid-detail-toggle")[1].GetAttribute("aria-expanded")));
             Assert.Single(app.FindAll(".grid-detail-row"));
             Assert.Equal("false", app.FindAll(".grid-detail-toggle")[0].GetAttribute("aria-expanded"));
@@ -77,9 +79,9 @@ namespace GeminiWA.Tests
         {
             var prompt = await AddPrompt(SignIn("vip@example.com", "Vip123!"), "Why is the sky blue");
             var app = OpenPrompt(prompt.Text);
-            app.WaitForElement(".grid-detail-toggle").Click();
+            Fire(app, () => app.Find(".grid-detail-toggle").Click());
 
-            app.WaitForAssertion(() => app.FindAll("button").First(b => b.TextContent.Contains("Get Answer")).Click());
+            Fire(app, () => app.FindAll("button").First(b => b.TextContent.Contains("Get Answer")).Click());
 
             app.WaitForAssertion(() => Assert.Contains(prompt.Text, app.Find(".modal-body textarea").GetAttribute("value")));
             app.WaitForAssertion(() => Assert.Single(app.FindAll(".grid-detail-row tbody textarea")));
@@ -95,12 +97,12 @@ namespace GeminiWA.Tests
             var answer = await Data.GetAnswerFromAI(prompt, "local-gemini-key-vip", 0.5);
             JSInterop.Setup<bool>("confirm", _ => true).SetResult(true);
             var app = OpenPrompt(prompt.Text);
-            app.WaitForElement(".grid-detail-toggle").Click();
+            Fire(app, () => app.Find(".grid-detail-toggle").Click());
 
-            app.WaitForAssertion(() => Button(app.Find(".grid-detail-row"), "fa-eye").Click());
+            Fire(app, () => Button(app.Find(".grid-detail-row"), "fa-eye").Click());
             Assert.Equal(new object[] { $"singleanswer/{answer.Id}", "_blank" }, JSInterop.VerifyInvoke("open").Arguments);
 
-            Button(app.Find(".grid-detail-row"), "fa-trash").Click();
+            Fire(app, () => Button(app.Find(".grid-detail-row"), "fa-trash").Click());
             app.WaitForAssertion(() => Assert.Contains("No data to display", app.Find(".grid-detail-row").TextContent));
             Assert.Empty(await Data.GetAnswersAsync(prompt.Id));
         }
@@ -111,7 +113,7 @@ namespace GeminiWA.Tests
             var prompt = await AddPrompt(SignIn("plain@example.com", "Plain123!"), "No key");
             var app = OpenPrompt(prompt.Text);
 
-            app.WaitForElement(".grid-detail-toggle").Click();
+            Fire(app, () => app.Find(".grid-detail-toggle").Click());
 
             app.WaitForAssertion(() => Assert.Contains("No data to display", app.Find(".grid-detail-row").TextContent));
             Assert.DoesNotContain("Get Answer", app.Markup);

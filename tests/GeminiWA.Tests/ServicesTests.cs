@@ -26,7 +26,7 @@ namespace GeminiWA.Tests
             Click(app, "Get Answer");
             app.WaitForAssertion(() => Assert.Equal(new object[] { "Question cannot be empty." }, JSInterop.VerifyInvoke("alert").Arguments));
 
-            app.FindAll("textarea")[0].Input("What is the capital of France?");
+            Fire(app, () => app.FindAll("textarea")[0].Input("What is the capital of France?"));
             Click(app, "Get Answer");
             app.WaitForAssertion(() => Assert.Contains("You asked: \"What is the capital of France?\"", app.FindAll("textarea")[1].GetAttribute("value")));
         }
@@ -39,8 +39,8 @@ namespace GeminiWA.Tests
 
             foreach (var question in new[] { "First question", "Second question" })
             {
-                app.WaitForAssertion(() => app.Find("textarea[placeholder='Type your question here...']").Input(question));
-                app.FindAll("button").First(b => b.QuerySelector(".fa-question") != null).Click();
+                Fire(app, () => app.Find("textarea[placeholder='Type your question here...']").Input(question));
+                Fire(app, () => app.FindAll("button").First(b => b.QuerySelector(".fa-question") != null).Click());
                 app.WaitForAssertion(() => Assert.Contains($"\"{question}\"", app.FindAll("textarea")[1].GetAttribute("value")));
             }
 
@@ -55,9 +55,9 @@ namespace GeminiWA.Tests
             SignIn("vip@example.com", "Vip123!");
             var app = Open("/images");
 
-            app.WaitForAssertion(() => app.Find("input[type=text]").Input(url));
+            Fire(app, () => app.Find("input[type=text]").Input(url));
             Click(app, "Make question");
-            app.WaitForAssertion(() => app.Find(".modal-body input[type=text]").Input("What is in the picture?"));
+            Fire(app, () => app.Find(".modal-body input[type=text]").Input("What is in the picture?"));
             Click(app, "Get Answer");
 
             app.WaitForAssertion(() => Assert.Contains("1792x1024 pixels", app.Find("textarea").GetAttribute("value")));
@@ -72,9 +72,9 @@ namespace GeminiWA.Tests
             // The page shows its form at once and renders again when the key and endpoint are in.
             app.WaitForAssertion(() => Assert.True(app.FindComponent<GeminiWA.Pages.AzurePromptPage>().RenderCount >= 2));
 
-            app.FindAll("select")[0].Change("2");
-            app.FindAll("select")[2].Change("3");
-            app.FindAll("input[type=text]")[1].Input("Tell me a joke");
+            Fire(app, () => app.FindAll("select")[0].Change("2"));
+            Fire(app, () => app.FindAll("select")[2].Change("3"));
+            Fire(app, () => app.FindAll("input[type=text]")[1].Input("Tell me a joke"));
             Click(app, "Get Answer");
 
             app.WaitForAssertion(() => Assert.StartsWith("[my-gpt-4o] You asked: \"Tell me a joke\"", app.Find("textarea").GetAttribute("value")));
@@ -91,7 +91,7 @@ namespace GeminiWA.Tests
             Click(app, "Get Answer");
             app.WaitForAssertion(() => Assert.Equal("Please type your prompt first", app.FindAll("textarea")[2].GetAttribute("value")));
 
-            app.FindAll("textarea")[1].Input("What is BotHub?");
+            Fire(app, () => app.FindAll("textarea")[1].Input("What is BotHub?"));
             Click(app, "Get Answer");
             app.WaitForAssertion(() => Assert.StartsWith("[gpt-4o-mini] You asked: \"What is BotHub?\"", app.FindAll("textarea")[2].GetAttribute("value")));
         }
@@ -104,19 +104,19 @@ namespace GeminiWA.Tests
             var app = Open("/gallery");
 
             Click(app, "Generate Image");
-            app.WaitForAssertion(() => app.Find(".modal-body textarea").Input(""));
+            Fire(app, () => app.Find(".modal-body textarea").Input(""));
             Click(app, "Generate");
             app.WaitForAssertion(() => Assert.Contains("Error generating Dalle image", app.Markup));
 
-            app.Find(".modal-body textarea").Input("A red fox");
-            app.FindAll(".modal-body select")[2].Change("2");
+            Fire(app, () => app.Find(".modal-body textarea").Input("A red fox"));
+            Fire(app, () => app.FindAll(".modal-body select")[2].Change("2"));
             Click(app, "Generate");
             app.WaitForAssertion(() => Assert.Contains("api/data/dalleimage/", app.Find(".modal-body img").GetAttribute("src")));
             Assert.Contains("1024x1792, showing: A red fox", app.Find(".modal-body").TextContent);
 
             Click(app, "Save");
             app.WaitForAssertion(() => Assert.Equal(before + 1, app.FindAll(".image-container img").Count));
-            app.WaitForAssertion(() => app.FindAll(".image-container img")[0].Click());
+            Fire(app, () => app.FindAll(".image-container img")[0].Click());
             app.WaitForAssertion(() => Assert.StartsWith("data:image/png;base64,iVBOR", app.Find(".modal-body img").GetAttribute("src")));
             Assert.Contains("A red fox", app.Find(".modal-body h5").TextContent);
         }

@@ -33,11 +33,11 @@ namespace GeminiWA.Tests
             SignIn("admin@example.com", "Admin123!");
             var app = Open("/speech");
 
-            app.WaitForAssertion(() => app.FindAll("textarea")[0].Input("Good morning"));
+            Fire(app, () => app.FindAll("textarea")[0].Input("Good morning"));
             Click(app, "Speak");
             app.WaitForAssertion(() => Assert.StartsWith("data:audio/wav;base64,UklGR", (string)JSInterop.VerifyInvoke("setAudioSource").Arguments[1]!));
             Assert.Equal("speechplayer", JSInterop.VerifyInvoke("setAudioSource").Arguments[0]);
-            app.Find(".modal-header .btn-close").Click();
+            Fire(app, () => app.Find(".modal-header .btn-close").Click());
 
             Click(app, "Say");
             Assert.Equal("hello world", await Dictate(app, "hello world"));
@@ -51,13 +51,13 @@ namespace GeminiWA.Tests
             SignIn("admin@example.com", "Admin123!");
             var app = Open("/speech");
 
-            app.WaitForAssertion(() => app.FindAll("textarea")[0].Input(""));
+            Fire(app, () => app.FindAll("textarea")[0].Input(""));
             Click(app, "Speak");
             app.WaitForAssertion(() => Assert.Equal(new object[] { "Text cannot be empty." }, JSInterop.VerifyInvoke("alert").Arguments));
-            app.Find(".modal").KeyDown("Escape");
+            Fire(app, () => app.Find(".modal").KeyDown("Escape"));
             app.WaitForAssertion(() => Assert.Empty(app.FindAll(".modal")));
 
-            app.FindAll("textarea")[0].Input("**");
+            Fire(app, () => app.FindAll("textarea")[0].Input("**"));
             Click(app, "Speak");
             app.WaitForAssertion(() => Assert.Equal(new object[] { "Error: Text is empty." }, JSInterop.VerifyInvoke("alert", 2)[1].Arguments));
         }
@@ -68,7 +68,7 @@ namespace GeminiWA.Tests
             var userId = SignIn("vip@example.com", "Vip123!");
             var app = Open("/userprompts");
 
-            app.WaitForAssertion(() => Button(app.Find("thead"), "fa-microphone").Click());
+            Fire(app, () => Button(app.Find("thead"), "fa-microphone").Click());
             var text = await Dictate(app, "hello world");
 
             app.WaitForAssertion(() => Assert.Empty(app.FindAll(".modal")));
@@ -86,7 +86,7 @@ namespace GeminiWA.Tests
             app.WaitForAssertion(() => Assert.Contains("You asked: \"hello world\"", app.FindAll("textarea")[1].GetAttribute("value")));
 
             var answer = app.FindAll("textarea")[1].GetAttribute("value");
-            Button(app.Find("article"), "fa-volume-up").Click();
+            Fire(app, () => Button(app.Find("article"), "fa-volume-up").Click());
             app.WaitForAssertion(() => Assert.Equal(answer, app.Find(".modal-body textarea").GetAttribute("value")));
             app.WaitForAssertion(() => JSInterop.VerifyInvoke("setAudioSource"));
         }
@@ -97,10 +97,10 @@ namespace GeminiWA.Tests
             var prompt = await Data.AddPromptAsync(new Prompt { Text = "Spoken " + Guid.NewGuid(), Date = DateTime.Now, UserId = SignIn("vip@example.com", "Vip123!") });
             var answer = await Data.GetAnswerFromAI(prompt, "local-gemini-key-vip", 1);
             var app = Open("/userprompts");
-            app.WaitForAssertion(() => app.FindAll(".grid-filter")[1].Input(prompt.Text));
-            app.WaitForElement(".grid-detail-toggle").Click();
+            Fire(app, () => app.FindAll(".grid-filter")[1].Input(prompt.Text));
+            Fire(app, () => app.Find(".grid-detail-toggle").Click());
 
-            app.WaitForAssertion(() => Button(app.Find(".grid-detail-row"), "fa-volume-up").Click());
+            Fire(app, () => Button(app.Find(".grid-detail-row"), "fa-volume-up").Click());
 
             app.WaitForAssertion(() => Assert.Equal(answer.Text, app.Find(".modal-body textarea").GetAttribute("value")));
             app.WaitForAssertion(() => JSInterop.VerifyInvoke("setAudioSource"));
@@ -111,8 +111,9 @@ namespace GeminiWA.Tests
         {
             SignIn("admin@example.com", "Admin123!");
             var app = Open("/BotHubAnswer");
-            app.WaitForAssertion(() => app.FindAll("textarea")[1].Input("Say something"));
+            Fire(app, () => app.FindAll("textarea")[1].Input("Say something"));
             Click(app, "Get Answer");
+            app.WaitForAssertion(() => Assert.Contains("Say something", app.FindAll("textarea")[2].GetAttribute("value")));
 
             Click(app, "Say Answer");
             app.WaitForAssertion(() => Assert.StartsWith("UklGR", (string)JSInterop.VerifyInvoke("playTTSResult").Arguments[0]!));
