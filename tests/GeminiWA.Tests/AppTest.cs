@@ -1,9 +1,7 @@
 using AngleSharp.Dom;
 using GeminiWA;
 using GeminiWA.Data;
-using GeminiWA.Shared;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
@@ -60,18 +58,11 @@ namespace GeminiWA.Tests
                 ["ImageAnalysis:Key"] = "local-vision-key",
             }).Build();
             Services.AddSingleton<IConfiguration>(configuration);
-            Services.AddScoped(sp => new HttpClient(new BrowserLikeHandler()) { BaseAddress = new Uri(configuration["ApiUrl"]!) });
-            Services.AddScoped<DataService>();
-            Services.AddScoped<StorageService>();
-            Services.AddScoped<ImageAnalysisService>();
-            Services.AddScoped<CustomAuthenticationStateProvider>();
-            Services.AddScoped<AuthenticationStateProvider>(sp => sp.GetRequiredService<CustomAuthenticationStateProvider>());
             // bUnit's placeholders give way to the real authorization services.
             Services.RemoveAll<IAuthorizationService>();
             Services.RemoveAll<IAuthorizationPolicyProvider>();
-            Services.AddAuthorizationCore();
-            Services.AddCascadingAuthenticationState();
-            Tools.BotHubUrl = configuration["BotHubUrl"]!;
+            Startup.AddServices(Services, configuration);
+            Services.AddScoped(sp => new HttpClient(new BrowserLikeHandler()) { BaseAddress = new Uri(configuration["ApiUrl"]!) });
         }
 
         /// <summary>
