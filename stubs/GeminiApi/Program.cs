@@ -199,7 +199,7 @@ app.MapPost("openai/deployments/{model}/chat/completions", async (string model, 
 {
     var key = http.Headers["api-key"].ToString();
     if (key.Length == 0 || !s.Users.Any(u => u.AzureKey == key))
-        return Results.Json(new { error = new { code = "401", message = "Access denied due to invalid subscription key or wrong API endpoint." } }, statusCode: 401);
+        return Api.AzureUnauthorized();
     return Api.ChatCompletion(await Api.ReadJson(http), model);
 });
 
@@ -223,7 +223,7 @@ app.MapPost("computervision/imageanalysis:analyze", async (HttpRequest http, ICo
 {
     var expected = cfg["ImageAnalysisKey"] is { Length: > 0 } k ? k : "local-vision-key";
     if (http.Headers["Ocp-Apim-Subscription-Key"].ToString() != expected)
-        return Results.Json(new { error = new { code = "401", message = "Access denied due to invalid subscription key or wrong API endpoint." } }, statusCode: 401);
+        return Api.AzureUnauthorized();
     static IResult Bad(string message) => Results.Json(new { error = new { code = "InvalidRequest", message } }, statusCode: 400);
     var url = Api.Text(Api.Prop(await Api.ReadJson(http), "url"));
     if (string.IsNullOrWhiteSpace(url)) return Bad("url is missing.");
@@ -287,6 +287,9 @@ static class Api
         var auth = http.Headers.Authorization.ToString();
         return auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) && auth[7..].Trim().Length > 0 ? auth[7..].Trim() : null;
     }
+
+    public static IResult AzureUnauthorized() =>
+        Results.Json(new { error = new { code = "401", message = "Access denied due to invalid subscription key or wrong API endpoint." } }, statusCode: 401);
 
     public static IResult BotHubUnauthorized() =>
         Results.Json(new { error = new { message = "Invalid or missing API key", type = "invalid_request_error" } }, statusCode: 401);
