@@ -303,7 +303,15 @@ namespace GeminiWA.Components
             IsBusy = true;
 
             // Отправляем POST-запрос
-            HttpResponseMessage response = await DalleClient.PostAsync(GeminiApiDalleGeneration, jsonContent);
+            HttpResponseMessage response = null;
+            try
+            {
+                response = await DalleClient.PostAsync(GeminiApiDalleGeneration, jsonContent);
+            }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+            {
+                // A network error or timeout leaves no response and is reported as a failed request.
+            }
 
             // Проверяем успешность запроса
             if (response == null || !response.IsSuccessStatusCode)
@@ -354,10 +362,18 @@ namespace GeminiWA.Components
             url += $"?yandextoken={yandextoken}";
 
             // Отправляем POST-запрос
-            HttpResponseMessage response = await DalleClient.PostAsync(url, jsonContent);
+            HttpResponseMessage response = null;
+            try
+            {
+                response = await DalleClient.PostAsync(url, jsonContent);
+            }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+            {
+                // A network error or timeout leaves no response and is reported as a failed request.
+            }
 
             // Чтение и вывод ответа
-            if (!response.IsSuccessStatusCode)
+            if (response == null || !response.IsSuccessStatusCode)
             {
                 ErrorMessage = "Error saving Dalle image to Yandex disk";
                 IsBusy = false;
@@ -366,8 +382,6 @@ namespace GeminiWA.Components
 
             ErrorMessage = "Success! Dalle image saved to Yandex disk";
             IsBusy = false;
-
-            await OnSave.InvokeAsync();
 
             await OnSave.InvokeAsync();
 

@@ -63,7 +63,6 @@ namespace GeminiWA.Components
 
         protected override async Task OnInitializedAsync()
         {
-            // On empty text the method returns without clearing busy, so the spinner stays up.
             busy = true;
             await SynthesizeSpeech();
         }
@@ -72,6 +71,7 @@ namespace GeminiWA.Components
         {
             if (string.IsNullOrEmpty(Text))
             {
+                busy = false;
                 await JSRuntime.InvokeVoidAsync("alert", "Text cannot be empty.");
                 return;
             }

@@ -108,7 +108,16 @@ namespace GeminiWA.Data
         /// </summary>
         public async Task<string> GetAnswerForImageFromGoogleApi(string imageUrl, string question, string apiKey)
         {
-            var image = await Http.GetAsync(imageUrl);
+            HttpResponseMessage image;
+            try
+            {
+                image = await Http.GetAsync(imageUrl);
+            }
+            catch (HttpRequestException)
+            {
+                // An unreachable picture, or one whose host the browser may not read.
+                return "Error: the image could not be loaded";
+            }
             if (!image.IsSuccessStatusCode)
                 return $"Error: the image could not be loaded ({(int)image.StatusCode})";
             var item = NewContentItem("user", question);

@@ -116,7 +116,7 @@ namespace GeminiWA.Pages
             builder.AddComponentParameter(21, "HeaderText", "Question for Google API");
             builder.AddComponentParameter(22, "CloseOnEscape", true);
             builder.AddComponentParameter(23, "Width", "75vw");
-            builder.AddComponentParameter(24, "Closing", EventCallback.Factory.Create<PopupClosingEventArgs>(this, () => { ShowImage = false; }));
+            builder.AddComponentParameter(24, "Closing", EventCallback.Factory.Create<PopupClosingEventArgs>(this, () => { ShowQuestion = false; }));
             builder.AddComponentParameter(25, "Visible", ShowQuestion);
             builder.AddComponentParameter(26, "VisibleChanged", EventCallback.Factory.Create<bool>(this, value => { ShowQuestion = value; }));
             builder.AddAttribute(27, "BodyTemplate", questionBody);

@@ -130,7 +130,16 @@ namespace GeminiWA.Pages
         {
             busy = true;
             memoRows = 3;
-            imageAnalysisResult = await ImageAnalysisService.GetTextFromImageUrl(imageUrl);
+            try
+            {
+                imageAnalysisResult = await ImageAnalysisService.GetTextFromImageUrl(imageUrl);
+            }
+            catch (Exception ex)
+            {
+                busy = false;
+                await JSRuntime.InvokeVoidAsync("alert", "Error analyzing image: " + ex.Message);
+                return;
+            }
             var sb = new StringBuilder("Image analysis results:").AppendLine();
             foreach (var block in imageAnalysisResult.Read.Blocks)
             {
@@ -141,7 +150,8 @@ namespace GeminiWA.Pages
                 }
             }
             OCRResult = sb.ToString();
-            memoRows-= 3;
+            // The header line takes a row as well.
+            memoRows -= 2;
             busy = false;
         }
 

@@ -48,7 +48,7 @@ namespace GeminiWA.Pages
                 builder.AddComponentParameter(11, "Columns", 90);
                 builder.AddComponentParameter(12, "Rows", 20);
                 builder.AddComponentParameter(13, "CssClass", "text-primary");
-                builder.AddComponentParameter(14, "Text", chatPrompt.Answer);
+                builder.AddComponentParameter(14, "Text", chatPrompt?.Answer);
                 builder.AddComponentParameter(15, "TextChanged", EventCallback.Factory.Create<string>(this, value => { chatPrompt.Answer = value; }));
                 builder.AddComponentParameter(16, "TextExpression", (Expression<Func<string>>)(() => chatPrompt.Answer));
                 builder.CloseComponent();

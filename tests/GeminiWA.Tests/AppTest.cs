@@ -62,18 +62,25 @@ namespace GeminiWA.Tests
             Services.RemoveAll<IAuthorizationService>();
             Services.RemoveAll<IAuthorizationPolicyProvider>();
             Startup.AddServices(Services, configuration);
-            Services.AddScoped(sp => new HttpClient(new BrowserLikeHandler()) { BaseAddress = new Uri(configuration["ApiUrl"]!) });
+            Services.AddScoped(sp => new HttpClient(new BrowserLikeHandler(() => Offline)) { BaseAddress = new Uri(configuration["ApiUrl"]!) });
         }
+
+        /// <summary>
+        /// While set, the app's requests fail as a browser's fetch does without a network.
+        /// </summary>
+        protected bool Offline { get; set; }
 
         /// <summary>
         /// Hands every answer back after the current render, as a browser's fetch does; a loopback
         /// answer could otherwise come back before the page has rendered its waiting state.
         /// </summary>
-        private sealed class BrowserLikeHandler() : DelegatingHandler(new HttpClientHandler())
+        private sealed class BrowserLikeHandler(Func<bool> offline) : DelegatingHandler(new HttpClientHandler())
         {
             protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
             {
                 await Task.Yield();
+                if (offline())
+                    throw new HttpRequestException("Failed to fetch");
                 return await base.SendAsync(request, cancellationToken);
             }
         }

@@ -63,7 +63,7 @@ namespace GeminiWA.Tests
         }
 
         [Fact]
-        public async Task SingleChatPromptShowsChatPromptAndAnswer()
+        public async Task SingleChatPromptShowsChatPromptAndAnswerOrNothingForAnUnknownId()
         {
             var chat = await Data.AddChatAsync(new Chat { Description = "Shown " + Guid.NewGuid(), Date = DateTime.Now });
             await Data.ProcessChatRequest(chat.Id, "Shown question", "local-gemini-key-vip");
@@ -74,6 +74,10 @@ namespace GeminiWA.Tests
             app.WaitForAssertion(() => Assert.Contains("Chat : " + chat.Description, app.Find("h3").TextContent));
             Assert.Contains("Prompt : Shown question", app.Find("h4").TextContent);
             Assert.Equal(pair.Answer, app.Find("textarea").GetAttribute("value"));
+
+            var missing = Open("/single-chat-prompt/0");
+            missing.WaitForAssertion(() => Assert.Equal("Prompt : ", missing.Find("h4").TextContent));
+            Assert.True(string.IsNullOrEmpty(missing.Find("textarea").GetAttribute("value")));
         }
     }
 }

@@ -58,6 +58,12 @@ namespace GeminiWA.Tests
             Fire(app, () => app.Find("input[type=text]").Input(url));
             Click(app, "Make question");
             Fire(app, () => app.Find(".modal-body input[type=text]").Input("What is in the picture?"));
+            Offline = true;
+            Click(app, "Get Answer");
+            app.WaitForAssertion(() => Assert.Equal("Error: the image could not be loaded", app.Find("textarea").GetAttribute("value")));
+            Offline = false;
+            Click(app, "Make question");
+            Fire(app, () => app.Find(".modal-body input[type=text]").Input("What is in the picture?"));
             Click(app, "Get Answer");
 
             app.WaitForAssertion(() => Assert.Contains("1792x1024 pixels", app.Find("textarea").GetAttribute("value")));
@@ -110,10 +116,18 @@ namespace GeminiWA.Tests
 
             Fire(app, () => app.Find(".modal-body textarea").Input("A red fox"));
             Fire(app, () => app.FindAll(".modal-body select")[2].Change("2"));
+            Offline = true;
+            Click(app, "Generate");
+            app.WaitForAssertion(() => Assert.Contains("Error generating Dalle image", app.Find(".modal-body").TextContent));
+            Offline = false;
             Click(app, "Generate");
             app.WaitForAssertion(() => Assert.Contains("api/data/dalleimage/", app.Find(".modal-body img").GetAttribute("src")));
             Assert.Contains("1024x1792, showing: A red fox", app.Find(".modal-body").TextContent);
 
+            Offline = true;
+            Click(app, "Save");
+            app.WaitForAssertion(() => Assert.Contains("Error saving Dalle image to Yandex disk", app.Find(".modal-body").TextContent));
+            Offline = false;
             Click(app, "Save");
             app.WaitForAssertion(() => Assert.Equal(before + 1, app.FindAll(".image-container img").Count));
             Fire(app, () => app.FindAll(".image-container img")[0].Click());
