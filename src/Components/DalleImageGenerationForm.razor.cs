@@ -303,15 +303,7 @@ namespace GeminiWA.Components
             IsBusy = true;
 
             // Отправляем POST-запрос
-            HttpResponseMessage response = null;
-            try
-            {
-                response = await DalleClient.PostAsync(GeminiApiDalleGeneration, jsonContent);
-            }
-            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-            {
-                // A network error or timeout leaves no response and is reported as a failed request.
-            }
+            HttpResponseMessage response = await PostOrNullAsync(GeminiApiDalleGeneration, jsonContent);
 
             // Проверяем успешность запроса
             if (response == null || !response.IsSuccessStatusCode)
@@ -334,6 +326,22 @@ namespace GeminiWA.Components
             IsGenerated = true;
             IsBusy = false;
 
+        }
+
+        /// <summary>
+        /// Posts to the route; a network error or timeout gives no response, which the callers
+        /// report as a failed request.
+        /// </summary>
+        private async Task<HttpResponseMessage> PostOrNullAsync(string url, HttpContent content)
+        {
+            try
+            {
+                return await DalleClient.PostAsync(url, content);
+            }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+            {
+                return null;
+            }
         }
 
         [Inject] DataService DataService { get; set; }
@@ -362,15 +370,7 @@ namespace GeminiWA.Components
             url += $"?yandextoken={yandextoken}";
 
             // Отправляем POST-запрос
-            HttpResponseMessage response = null;
-            try
-            {
-                response = await DalleClient.PostAsync(url, jsonContent);
-            }
-            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
-            {
-                // A network error or timeout leaves no response and is reported as a failed request.
-            }
+            HttpResponseMessage response = await PostOrNullAsync(url, jsonContent);
 
             // Чтение и вывод ответа
             if (response == null || !response.IsSuccessStatusCode)
