@@ -60,7 +60,7 @@ namespace GeminiWA.Components
                 builder.AddComponentParameter(7, "Text", "Start");
                 builder.AddComponentParameter(8, "RenderStyle", ButtonRenderStyle.Danger);
                 builder.AddComponentParameter(9, "IconCssClass", "mx-1 fa fa-microphone");
-                builder.AddComponentParameter(10, "SizeMode", (SizeMode?)SizeMode.Small);
+                builder.AddComponentParameter(10, "SizeMode", SizeMode.Small);
                 builder.AddComponentParameter(11, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, StartRecording));
                 builder.CloseComponent();
                 builder.CloseElement();
@@ -83,7 +83,7 @@ namespace GeminiWA.Components
                     builder.OpenComponent<DxButton>(20);
                     builder.AddComponentParameter(21, "Text", "Ok");
                     builder.AddComponentParameter(22, "RenderStyle", ButtonRenderStyle.Success);
-                    builder.AddComponentParameter(23, "SizeMode", (SizeMode?)SizeMode.Small);
+                    builder.AddComponentParameter(23, "SizeMode", SizeMode.Small);
                     builder.AddComponentParameter(24, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnRecognizedText.InvokeAsync(RecognizedText)));
                     builder.CloseComponent();
                 }

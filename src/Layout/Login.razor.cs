@@ -188,7 +188,7 @@ namespace GeminiWA.Layout
                 form.AddAttribute(63, "Text", "Log in");
                 form.AddAttribute(64, "RenderStyle", DevExpress.Blazor.ButtonRenderStyle.Danger);
                 form.AddAttribute(65, "SubmitFormOnClick", true);
-                form.AddAttribute(66, "SizeMode", (DevExpress.Blazor.SizeMode?)DevExpress.Blazor.SizeMode.Large);
+                form.AddAttribute(66, "SizeMode", DevExpress.Blazor.SizeMode.Large);
                 form.CloseComponent();
                 form.CloseElement();
             }));

@@ -31,7 +31,7 @@ namespace GeminiWA.Pages
             // Null when the signed-in user has no "UserId" claim; it is passed on to GetUserApiKey
             // as is.
             userId = user.FindFirstValue("UserId");
-            ApiKey = await (dataService.GetUserApiKey(userId));
+            ApiKey = await dataService.GetUserApiKey(userId);
             busy = false; 
         }
 

@@ -62,8 +62,8 @@ namespace GeminiWA.Pages
 
             builder.OpenComponent<DxPopup>(0);
             builder.AddComponentParameter(1, "CssClass", "small");
-            builder.AddComponentParameter(2, "HorizontalAlignment", (HorizontalAlignment?)HorizontalAlignment.Center);
-            builder.AddComponentParameter(3, "VerticalAlignment", (VerticalAlignment?)VerticalAlignment.Top);
+            builder.AddComponentParameter(2, "HorizontalAlignment", HorizontalAlignment.Center);
+            builder.AddComponentParameter(3, "VerticalAlignment", VerticalAlignment.Top);
             builder.AddComponentParameter(4, "HeaderCssClass", "bg-primary text-white h5 ps-5");
             builder.AddComponentParameter(5, "HeaderText", "Speech:");
             builder.AddComponentParameter(6, "CloseOnEscape", true);
@@ -110,8 +110,8 @@ namespace GeminiWA.Pages
             };
 
             builder.OpenComponent<DxPopup>(17);
-            builder.AddComponentParameter(18, "HorizontalAlignment", (HorizontalAlignment?)HorizontalAlignment.Center);
-            builder.AddComponentParameter(19, "VerticalAlignment", (VerticalAlignment?)VerticalAlignment.Center);
+            builder.AddComponentParameter(18, "HorizontalAlignment", HorizontalAlignment.Center);
+            builder.AddComponentParameter(19, "VerticalAlignment", VerticalAlignment.Center);
             builder.AddComponentParameter(20, "HeaderCssClass", "bg-primary text-white h5 ps-5 text-center");
             builder.AddComponentParameter(21, "HeaderText", "Question for Google API");
             builder.AddComponentParameter(22, "CloseOnEscape", true);
@@ -133,8 +133,8 @@ namespace GeminiWA.Pages
             };
 
             builder.OpenComponent<DxPopup>(45);
-            builder.AddComponentParameter(46, "HorizontalAlignment", (HorizontalAlignment?)HorizontalAlignment.Center);
-            builder.AddComponentParameter(47, "VerticalAlignment", (VerticalAlignment?)VerticalAlignment.Top);
+            builder.AddComponentParameter(46, "HorizontalAlignment", HorizontalAlignment.Center);
+            builder.AddComponentParameter(47, "VerticalAlignment", VerticalAlignment.Top);
             builder.AddComponentParameter(48, "HeaderCssClass", "bg-primary text-white h5 ps-5 text-center");
             builder.AddComponentParameter(49, "HeaderText", "Image");
             builder.AddComponentParameter(50, "CloseOnEscape", true);
@@ -242,7 +242,7 @@ namespace GeminiWA.Pages
                 builder.OpenComponent<DxButton>(107);
                 builder.AddComponentParameter(108, "RenderStyle", ButtonRenderStyle.Primary);
                 builder.AddComponentParameter(109, "IconCssClass", "mx-1 fa fa-volume-up");
-                builder.AddComponentParameter(110, "SizeMode", (SizeMode?)SizeMode.Small);
+                builder.AddComponentParameter(110, "SizeMode", SizeMode.Small);
                 builder.AddComponentParameter(111, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, () => { showplayer = true; }));
                 builder.CloseComponent();
             }

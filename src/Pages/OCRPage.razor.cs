@@ -37,8 +37,8 @@ namespace GeminiWA.Pages
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             builder.OpenComponent<DxPopup>(0);
-            builder.AddComponentParameter(1, "HorizontalAlignment", (HorizontalAlignment?)HorizontalAlignment.Center);
-            builder.AddComponentParameter(2, "VerticalAlignment", (VerticalAlignment?)VerticalAlignment.Top);
+            builder.AddComponentParameter(1, "HorizontalAlignment", HorizontalAlignment.Center);
+            builder.AddComponentParameter(2, "VerticalAlignment", VerticalAlignment.Top);
             builder.AddComponentParameter(3, "HeaderCssClass", "bg-primary text-white h5 ps-5 text-center");
             builder.AddComponentParameter(4, "HeaderText", "Image");
             builder.AddComponentParameter(5, "CloseOnEscape", true);

@@ -27,8 +27,8 @@ namespace GeminiWA.Pages
         {
             builder.OpenComponent<DxPopup>(0);
             builder.AddComponentParameter(1, "CssClass", "small");
-            builder.AddComponentParameter(2, "HorizontalAlignment", (HorizontalAlignment?)HorizontalAlignment.Center);
-            builder.AddComponentParameter(3, "VerticalAlignment", (VerticalAlignment?)VerticalAlignment.Top);
+            builder.AddComponentParameter(2, "HorizontalAlignment", HorizontalAlignment.Center);
+            builder.AddComponentParameter(3, "VerticalAlignment", VerticalAlignment.Top);
             builder.AddComponentParameter(4, "HeaderCssClass", "bg-primary text-white h5 ps-5");
             builder.AddComponentParameter(5, "HeaderText", "speech");
             builder.AddComponentParameter(6, "CloseOnEscape", true);
@@ -88,7 +88,7 @@ namespace GeminiWA.Pages
                     builder.AddComponentParameter(41, "RenderStyleMode", ButtonRenderStyleMode.Outline);
                     builder.AddComponentParameter(42, "RenderStyle", ButtonRenderStyle.Dark);
                     builder.AddComponentParameter(43, "IconCssClass", "mx-1 fa fa-volume-up");
-                    builder.AddComponentParameter(44, "SizeMode", (SizeMode?)SizeMode.Small);
+                    builder.AddComponentParameter(44, "SizeMode", SizeMode.Small);
                     builder.AddComponentParameter(45, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, () => { showplayer = true; }));
                     builder.CloseComponent();
                     builder.CloseElement();

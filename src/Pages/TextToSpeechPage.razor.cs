@@ -53,8 +53,8 @@ namespace GeminiWA.Pages
             // while the popup is open.
             builder.OpenComponent<DxPopup>(0);
             builder.AddAttribute(1, "CssClass", "small");
-            builder.AddAttribute(2, "HorizontalAlignment", (HorizontalAlignment?)default(HorizontalAlignment));
-            builder.AddAttribute(3, "VerticalAlignment", (VerticalAlignment?)default(VerticalAlignment));
+            builder.AddAttribute(2, "HorizontalAlignment", default(HorizontalAlignment));
+            builder.AddAttribute(3, "VerticalAlignment", default(VerticalAlignment));
             builder.AddAttribute(4, "HeaderCssClass", "bg-primary text-white h5 ps-5");
             builder.AddAttribute(5, "HeaderText", "Recording...");
             builder.AddAttribute(6, "CloseOnEscape", true);
@@ -78,8 +78,8 @@ namespace GeminiWA.Pages
             // they stay distinct from the first popup's.
             builder.OpenComponent<DxPopup>(15);
             builder.AddAttribute(16, "CssClass", "small");
-            builder.AddAttribute(17, "HorizontalAlignment", (HorizontalAlignment?)default(HorizontalAlignment));
-            builder.AddAttribute(18, "VerticalAlignment", (VerticalAlignment?)default(VerticalAlignment));
+            builder.AddAttribute(17, "HorizontalAlignment", default(HorizontalAlignment));
+            builder.AddAttribute(18, "VerticalAlignment", default(VerticalAlignment));
             builder.AddAttribute(19, "HeaderCssClass", "bg-primary text-white h5 ps-5");
             builder.AddAttribute(20, "HeaderText", "Speech:");
             builder.AddAttribute(21, "CloseOnEscape", true);
@@ -124,7 +124,7 @@ namespace GeminiWA.Pages
                 builder.AddAttribute(46, "Text", "Speak");
                 builder.AddAttribute(47, "RenderStyle", ButtonRenderStyle.Info);
                 builder.AddAttribute(48, "IconCssClass", "mx-1 fa fa-play");
-                builder.AddAttribute(49, "SizeMode", (SizeMode?)SizeMode.Small);
+                builder.AddAttribute(49, "SizeMode", SizeMode.Small);
                 // Speak only opens the player popup; the popup body renders TextToSpeech with the
                 // current text.
                 builder.AddAttribute(50, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, () => { showplayer = true; }));
@@ -139,7 +139,7 @@ namespace GeminiWA.Pages
                 builder.OpenComponent<DxButton>(57);
                 builder.AddAttribute(58, "Text", "Say");
                 builder.AddAttribute(59, "RenderStyle", ButtonRenderStyle.Primary);
-                builder.AddAttribute(60, "SizeMode", (SizeMode?)SizeMode.Small);
+                builder.AddAttribute(60, "SizeMode", SizeMode.Small);
                 // Say opens the recording popup; the recognized text later fills the memo below.
                 builder.AddAttribute(61, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, () => { IsListening = true; }));
                 builder.CloseComponent();
