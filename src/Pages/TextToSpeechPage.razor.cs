@@ -53,8 +53,8 @@ namespace GeminiWA.Pages
             // while the popup is open.
             builder.OpenComponent<DxPopup>(0);
             builder.AddAttribute(1, "CssClass", "small");
-            builder.AddAttribute(2, "HorizontalAlignment", default(HorizontalAlignment));
-            builder.AddAttribute(3, "VerticalAlignment", default(VerticalAlignment));
+            builder.AddAttribute(2, "HorizontalAlignment", HorizontalAlignment.Center);
+            builder.AddAttribute(3, "VerticalAlignment", VerticalAlignment.Top);
             builder.AddAttribute(4, "HeaderCssClass", "bg-primary text-white h5 ps-5");
             builder.AddAttribute(5, "HeaderText", "Recording...");
             builder.AddAttribute(6, "CloseOnEscape", true);
@@ -78,8 +78,8 @@ namespace GeminiWA.Pages
             // they stay distinct from the first popup's.
             builder.OpenComponent<DxPopup>(15);
             builder.AddAttribute(16, "CssClass", "small");
-            builder.AddAttribute(17, "HorizontalAlignment", default(HorizontalAlignment));
-            builder.AddAttribute(18, "VerticalAlignment", default(VerticalAlignment));
+            builder.AddAttribute(17, "HorizontalAlignment", HorizontalAlignment.Center);
+            builder.AddAttribute(18, "VerticalAlignment", VerticalAlignment.Top);
             builder.AddAttribute(19, "HeaderCssClass", "bg-primary text-white h5 ps-5");
             builder.AddAttribute(20, "HeaderText", "Speech:");
             builder.AddAttribute(21, "CloseOnEscape", true);

@@ -11,7 +11,7 @@ public enum ButtonRenderStyleMode { Contained, Outline }
 public enum SizeMode { Small, Medium, Large }
 
 /// <summary>Horizontal placement of a <see cref="DxPopup"/>.</summary>
-public enum HorizontalAlignment { Start, Center }
+public enum HorizontalAlignment { Center }
 
-/// <summary>Vertical placement of a <see cref="DxPopup"/>; Start is the same as Top.</summary>
-public enum VerticalAlignment { Top, Start = Top, Center }
+/// <summary>Vertical placement of a <see cref="DxPopup"/>.</summary>
+public enum VerticalAlignment { Top, Center }
