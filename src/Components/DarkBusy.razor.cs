@@ -11,9 +11,9 @@ namespace GeminiWA.Components
     /// </summary>
     public class DarkBusy : ComponentBase
     {
-        protected override void BuildRenderTree(RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
-            __builder.AddMarkupContent(0, "<div class=\"d-flex justify-content-center\"><div class=\"spinner-border text-primary\" role=\"status\"><span class=\"sr-only\">Loading...</span></div></div>");
+            builder.AddMarkupContent(0, "<div class=\"d-flex justify-content-center\"><div class=\"spinner-border text-primary\" role=\"status\"><span class=\"sr-only\">Loading...</span></div></div>");
         }
     }
 }
