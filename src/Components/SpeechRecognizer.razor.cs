@@ -8,9 +8,7 @@ using System.Linq.Expressions;
 using System.Threading.Tasks;
 using GeminiWA.Data;
 using GeminiWA.Models;
-using System;
 using System.Net.Http;
-using System.Threading.Tasks;
 using static System.Net.Mime.MediaTypeNames;
 using System.IO;
 

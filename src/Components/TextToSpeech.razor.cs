@@ -9,10 +9,8 @@ using System.Linq.Expressions;
 using System.Threading.Tasks;
 using GeminiWA.Data;
 using GeminiWA.Models;
-using System;
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Threading.Tasks;
 using static System.Net.Mime.MediaTypeNames;
 using System.IO;
 
